@@ -27,8 +27,8 @@ namespace OnvifProfileSUnitDriver
             // Both files are read from the folder of the driver assembly, not the working
             // directory. The driver file must load before the limits below, which read
             // DriverConfig.
-            LoadDriverConfiguration(GetSpecificDriverAssemblyPath() + "\\" + "OnvifProfileSUnitDriverConfiguration.xml");
-            LoadUnitsConfiguration(GetSpecificDriverAssemblyPath() + "\\" + "OnvifProfileSUnitConfiguration.xml");
+            LoadDriverConfiguration(Path.Combine(GetSpecificDriverAssemblyPath(), "OnvifProfileSUnitDriverConfiguration.xml"));
+            LoadUnitsConfiguration(Path.Combine(GetSpecificDriverAssemblyPath(), "OnvifProfileSUnitConfiguration.xml"));
 
             // The limit is only ever raised. A configured value at or below the process-wide
             // default leaves it as it is, because other drivers in the same process share it.

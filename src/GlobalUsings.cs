@@ -1,0 +1,1 @@
+global using Enums = Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums;
