@@ -1,12 +1,9 @@
-using System;
-
 namespace OnvifProfileSUnitDriver
 {
     /// <summary>
     /// The driver's settings, read from OnvifProfileSUnitDriverConfiguration.xml. A plain instance
     /// (the fallback when the file is missing) changes nothing in the process.
     /// </summary>
-    [Serializable]
     public class OnvifProfileSUnitDriverConfiguration
     {
         /// <summary>

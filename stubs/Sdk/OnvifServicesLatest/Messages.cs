@@ -127,8 +127,6 @@ namespace OnvifServicesLatest.Media
     public class SetVideoEncoderConfiguration
     {
         public VideoEncoderConfiguration Configuration { get; set; }
-
-        public bool ForcePersistence { get; set; } = true;
     }
 
     public class SetVideoEncoderConfigurationResponse

@@ -71,8 +71,6 @@ namespace OnvifServicesLatest
     [XmlType(Namespace = OnvifNamespaces.Schema)]
     public class NetworkInterfaceInfo
     {
-        public string Name { get; set; }
-
         public string HwAddress { get; set; }
     }
 
@@ -138,8 +136,6 @@ namespace OnvifServicesLatest
         [XmlAttribute]
         public string token { get; set; }
 
-        public string Name { get; set; }
-
         public VideoSourceConfiguration VideoSourceConfiguration { get; set; }
 
         public AudioSourceConfiguration AudioSourceConfiguration { get; set; }
@@ -154,9 +150,6 @@ namespace OnvifServicesLatest
     [XmlType(Namespace = OnvifNamespaces.Schema)]
     public class VideoSourceConfiguration
     {
-        [XmlAttribute]
-        public string token { get; set; }
-
         public string SourceToken { get; set; }
     }
 
@@ -205,8 +198,6 @@ namespace OnvifServicesLatest
     {
         public int FrameRateLimit { get; set; }
 
-        public int EncodingInterval { get; set; }
-
         /// <summary>
         /// The bit rate limit in kbit/s, kept as the text the camera sent.
         /// </summary>
@@ -241,9 +232,6 @@ namespace OnvifServicesLatest
     [XmlType(Namespace = OnvifNamespaces.Schema)]
     public class PTZConfiguration
     {
-        [XmlAttribute]
-        public string token { get; set; }
-
         public string NodeToken { get; set; }
 
         public string DefaultContinuousPanTiltVelocitySpace { get; set; }
