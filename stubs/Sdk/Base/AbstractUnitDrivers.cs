@@ -66,6 +66,7 @@ namespace Genetec.UnitDrivers.Base.AbstractUnitDrivers
         /// </summary>
         protected IEnumerator<ITask> ProcessConnectResponse(Guid tempGuid, ConnectParams connectParams, ResponseMsg responseMsg, Guid unitGuid, string modelName)
         {
+            DebugTrace.Info(DriverName, unitGuid, "ProcessConnectResponse: Entry.");
             AbstractUnit unit = CreateUnit(connectParams, unitGuid, null);
             if (m_units.TryGetValue(unitGuid, out AbstractUnit previous))
             {
@@ -75,7 +76,7 @@ namespace Genetec.UnitDrivers.Base.AbstractUnitDrivers
 
             responseMsg.UnitGuid = unitGuid;
             ((OnConnectParams)responseMsg.ResponseParams).UnitGuid = unitGuid;
-            DebugTrace.Info(DriverName, unitGuid, $"Connected {modelName} (request {tempGuid}).");
+            DebugTrace.Info(DriverName, unitGuid, $"ProcessConnectResponse: Exit. Model {modelName}, request {tempGuid}.");
             yield break;
         }
 

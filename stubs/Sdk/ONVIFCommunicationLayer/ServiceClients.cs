@@ -29,6 +29,7 @@ namespace ONVIFCommunicationLayer
         /// </summary>
         public static IEnumerator<ITask> EstablishConnection(DispatcherQueue dispatcherQueue, OnvifConnectParams connectParams, ResponseMsg responseMsg, Handler<NetworkInterface[]> handler)
         {
+            DebugTrace.Info("OnvifConnectionHelpers", Guid.Empty, "EstablishConnection: Entry.");
             using (var deviceService = new DeviceClientCcr(dispatcherQueue, connectParams, BuildDeviceServiceAddress(connectParams)))
             {
                 if (connectParams.AuthMethod == AuthenticationMethod.UsernameToken)
@@ -55,6 +56,7 @@ namespace ONVIFCommunicationLayer
                     handler(networkInterfaces);
                 }
             }
+            DebugTrace.Info("OnvifConnectionHelpers", Guid.Empty, "EstablishConnection: Exit.");
         }
     }
 }
