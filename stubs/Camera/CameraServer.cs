@@ -76,27 +76,31 @@ namespace Camera
         {
             string service = context.Request.Url.Segments.Last().Trim('/');
             string serviceNamespace = service == "media_service" ? OnvifNamespaces.Media : service == "ptz_service" ? OnvifNamespaces.PTZ : OnvifNamespaces.Device;
-            XElement envelope = XDocument.Load(context.Request.InputStream).Root;
-            XElement request = envelope.Element(s_soap + "Body").Elements().First();
+            string operation = "request";
             string answer;
             int status = 200;
             lock (State)
             {
                 try
                 {
+                    XElement envelope = XDocument.Load(context.Request.InputStream).Root;
+                    XElement request = envelope.Element(s_soap + "Body").Elements().First();
+                    operation = request.Name.LocalName;
                     if (request.Name.LocalName != nameof(GetSystemDateAndTime))
                     {
                         CheckUsernameToken(envelope.Element(s_soap + "Header"));
                     }
                     object response = Answer(request, serviceNamespace, context.Request.Url.Authority, out string effect);
                     answer = Envelope(writer => new XmlSerializer(response.GetType(), serviceNamespace).Serialize(writer, response));
-                    Output.WriteLine($"{request.Name.LocalName}: {effect}");
+                    Output.WriteLine($"{operation}: {effect}");
                 }
-                catch (CameraFault fault)
+                catch (Exception exception)
                 {
+                    // Anything else the camera could not do is answered as a receiver fault.
+                    CameraFault fault = exception as CameraFault ?? new CameraFault("Receiver", "ter:Action");
                     status = fault.Code == "Sender" ? 400 : 500;
                     answer = Envelope(writer => WriteFault(writer, fault));
-                    Output.WriteLine($"{request.Name.LocalName}: fault {string.Join("/", fault.Subcodes)}");
+                    Output.WriteLine($"{operation}: fault {string.Join("/", fault.Subcodes)}");
                 }
             }
 
@@ -182,11 +186,7 @@ namespace Camera
                 case nameof(GetProfiles):
                     return new GetProfilesResponse() { Profiles = State.Profiles };
                 case nameof(GetGuaranteedNumberOfVideoEncoderInstances):
-                    string sourceToken = Read<GetGuaranteedNumberOfVideoEncoderInstances>().ConfigurationToken;
-                    return new GetGuaranteedNumberOfVideoEncoderInstancesResponse()
-                    {
-                        TotalNumber = State.Profiles.Where(p => p.VideoSourceConfiguration?.SourceToken == sourceToken).Select(p => p.VideoEncoderConfiguration?.token).Distinct().Count(),
-                    };
+                    return new GetGuaranteedNumberOfVideoEncoderInstancesResponse();
                 case nameof(GetVideoEncoderConfigurationOptions):
                     string vecToken = Read<GetVideoEncoderConfigurationOptions>().ConfigurationToken;
                     EncoderOptions options = State.EncoderOptions.FirstOrDefault(o => o.ConfigurationToken == vecToken) ?? throw new CameraFault("Sender", "ter:InvalidArgVal", "ter:NoConfig");
@@ -249,7 +249,6 @@ namespace Camera
             bool rebootNeeded = config.DHCP != wanted.DHCP || config.Manual?.FirstOrDefault()?.Address != address?.Address;
 
             networkInterface.Enabled = request.NetworkInterface.Enabled;
-            networkInterface.IPv4.Enabled = wanted.Enabled;
             config.DHCP = wanted.DHCP;
             config.Manual = wanted.Manual;
             effect = $"{networkInterface.token} DHCP {wanted.DHCP} {address?.Address}/{address?.PrefixLength}{(rebootNeeded ? ", reboot needed" : "")}";

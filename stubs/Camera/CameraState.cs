@@ -51,13 +51,11 @@ namespace Camera
 
         public string MulticastAddress { get; set; }
 
-        private static XmlSerializer Serializer => new XmlSerializer(typeof(CameraState), OnvifNamespaces.Schema);
-
         public static CameraState Load(string file)
         {
             using (var reader = File.OpenText(file))
             {
-                return (CameraState)Serializer.Deserialize(reader);
+                return (CameraState)new XmlSerializer(typeof(CameraState), OnvifNamespaces.Schema).Deserialize(reader);
             }
         }
     }

@@ -94,6 +94,23 @@ namespace OnvifProfileSUnitDriver.Tests
         }
 
         [Fact]
+        public void ReadCapabilities_WithoutAManualAddressOrAac_DisablesNetworkSettingsAndTakesG711()
+        {
+            using var rig = Rig.Connected(camera =>
+            {
+                camera.NetworkInterfaces[0].IPv4.Config.Manual = null;
+                camera.Profiles[0].AudioEncoderConfiguration = null;
+            });
+
+            Assert.Null(Value(rig.Caps, ParameterType.NetworkIpAddress));
+            Assert.Equal("false", Value(rig.Caps, ParameterType.NetworkDefaultIpAddress));
+            Assert.Equal("false", Value(rig.Caps, ParameterType.NetworkDefaultSubnetMask));
+            EntityCaps audio = rig.Entity(EntityType.AudioEncoder);
+            Assert.Equal("g711", Value(audio, ParameterType.DltInputEncodingType));
+            Assert.Equal("8000", Value(audio, ParameterType.DltInputSamplingRate));
+        }
+
+        [Fact]
         public void ReadCapabilities_OfADhcpCamera_ShowsTheAddressFromDhcp()
         {
             using var rig = Rig.Connected(camera =>

@@ -33,13 +33,14 @@ namespace OnvifProfileSUnitDriver.Tests
             };
             using var rig = new Rig(noMac);
             using var otherPort = new Rig(noMac);
+            using var withMac = new Rig();
 
             OnConnectParams first = rig.Connect();
 
             Assert.Equal(StatusCode.Success, first.StatusCode);
             Assert.Equal(first.UnitGuid, rig.Connect().UnitGuid);
             Assert.NotEqual(first.UnitGuid, otherPort.Connect().UnitGuid);
-            Assert.NotEqual(first.UnitGuid, new Rig().Connect().UnitGuid);
+            Assert.NotEqual(first.UnitGuid, withMac.Connect().UnitGuid);
         }
 
         [Fact]

@@ -6,6 +6,35 @@ using ONVIFCommunicationLayer;
 
 namespace OnvifProfileSUnitDriver.Tests
 {
+    [Collection("Process-wide")]
+    public class DriverStartTests
+    {
+        [Fact]
+        public void CreatingTheAdapter_AppliesTheShippedConfiguration_OnlyRaisingTheLimitAndShorteningTheIdleTime()
+        {
+            new OnvifProfileSUnitDriverComAdapter();
+
+            Assert.Equal(10, ClientBuilder.OnvifWCFSendTimeout);
+            Assert.Equal(20, ServicePointManager.DefaultConnectionLimit);
+            Assert.Equal(30000, ServicePointManager.MaxServicePointIdleTime);
+
+            ServicePointManager.DefaultConnectionLimit = 50;
+            ServicePointManager.MaxServicePointIdleTime = 1000;
+            try
+            {
+                new OnvifProfileSUnitDriverComAdapter();
+
+                Assert.Equal(50, ServicePointManager.DefaultConnectionLimit);
+                Assert.Equal(1000, ServicePointManager.MaxServicePointIdleTime);
+            }
+            finally
+            {
+                ServicePointManager.DefaultConnectionLimit = 20;
+                ServicePointManager.MaxServicePointIdleTime = 30000;
+            }
+        }
+    }
+
     public class DriverTests
     {
         [Fact]
@@ -22,16 +51,6 @@ namespace OnvifProfileSUnitDriver.Tests
             Assert.True(File.Exists(path));
             Assert.Equal("{3a6635a1-f918-4f0e-a0b8-defd51e779bb}", driverGuid);
             Assert.Null(discoveryGuid);
-        }
-
-        [Fact]
-        public void CreatingTheAdapter_AppliesTheShippedDriverConfiguration()
-        {
-            new OnvifProfileSUnitDriverComAdapter();
-
-            Assert.Equal(10, ClientBuilder.OnvifWCFSendTimeout);
-            Assert.Equal(20, ServicePointManager.DefaultConnectionLimit);
-            Assert.Equal(30000, ServicePointManager.MaxServicePointIdleTime);
         }
 
         [Fact]

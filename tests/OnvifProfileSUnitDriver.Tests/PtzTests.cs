@@ -42,14 +42,12 @@ namespace OnvifProfileSUnitDriver.Tests
             rig.Ptz(CommandType.PtzContinousZoom, (ParameterType.ZoomDirection, "wide"), (ParameterType.Speed, "101"));
             Assert.Equal((1f, -1f, -1f), Velocity(rig));
 
-            rig.Ptz(CommandType.StopAction);
-            Assert.Equal((0f, 0f, -1f), Velocity(rig));
-
-            rig.Ptz(CommandType.PtzContinousDirection, (ParameterType.HorizontalAngularSpeed, "50"), (ParameterType.VerticalAngularSpeed, "0"));
-            Assert.Equal((0.5f, 0f, -1f), Velocity(rig));
-
             rig.Ptz(CommandType.StopZoomAction);
-            Assert.Equal((0.5f, 0f, 0f), Velocity(rig));
+            Assert.Equal((1f, -1f, 0f), Velocity(rig));
+
+            rig.Ptz(CommandType.PtzContinousZoom, (ParameterType.ZoomDirection, "tele"), (ParameterType.Speed, "50"));
+            rig.Ptz(CommandType.StopAction);
+            Assert.Equal((0f, 0f, 0.5f), Velocity(rig));
         }
 
         [Fact]

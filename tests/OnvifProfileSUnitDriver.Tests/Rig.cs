@@ -11,15 +11,23 @@ using OnvifProfileSUnitDriver;
 namespace OnvifProfileSUnitDriver.Tests
 {
     /// <summary>
+    /// Tests that change or read process-wide state (standard error, connection settings) run alone.
+    /// </summary>
+    [CollectionDefinition("Process-wide", DisableParallelization = true)]
+    public class ProcessWideCollection
+    {
+    }
+
+    /// <summary>
     /// A camera stand-in on a free loopback port and the driver's COM adapter, created as the host
     /// creates it.
     /// </summary>
     internal sealed class Rig : IDisposable
     {
-        public readonly CameraServer Camera;
+        public CameraServer Camera { get; }
         public readonly StringWriter CameraOutput = new StringWriter();
         public readonly OnvifProfileSUnitDriverComAdapter Adapter = new OnvifProfileSUnitDriverComAdapter();
-        public readonly int Port;
+        public int Port { get; }
         public string UnitGuid;
         public EntityCaps Caps;
 
@@ -27,9 +35,20 @@ namespace OnvifProfileSUnitDriver.Tests
         {
             CameraState state = ShippedCamera();
             change?.Invoke(state);
-            Port = FreePort();
-            Camera = new CameraServer(state, Port) { Output = TextWriter.Synchronized(CameraOutput) };
-            Camera.Start();
+            // Another test may take the free port first: then another one is tried.
+            for (int attempt = 0; Camera == null; attempt++)
+            {
+                Port = FreePort();
+                try
+                {
+                    var camera = new CameraServer(state, Port) { Output = TextWriter.Synchronized(CameraOutput) };
+                    camera.Start();
+                    Camera = camera;
+                }
+                catch (HttpListenerException) when (attempt < 5)
+                {
+                }
+            }
         }
 
         public static CameraState ShippedCamera()

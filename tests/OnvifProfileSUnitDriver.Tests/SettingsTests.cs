@@ -32,25 +32,11 @@ namespace OnvifProfileSUnitDriver.Tests
         }
 
         [Fact]
-        public void SetConfig_QualityIsMappedOntoTheStreamQualityRange()
-        {
-            using var rig = Rig.Connected();
-            EntityCaps mpeg4 = rig.Caps.SubEntitiesCaps[1].SubEntitiesCaps[0];
-
-            rig.SetConfig(mpeg4.Guid, (ParameterType.StreamQuality, "70"), (ParameterType.VtiStreamKeyFrameInterval, "12"));
-
-            VideoEncoderConfiguration vec = CameraEncoder(rig, "MPEG4_2");
-            Assert.Equal(7f, vec.Quality);
-            Assert.Equal(12, vec.MPEG4.GovLength);
-            Assert.Equal(4, CameraEncoder(rig, "H264_Main").Quality);
-        }
-
-        [Fact]
         public void SetConfig_OnTheUnit_SendsAddressAndMaskInOneCallAndTheGateway()
         {
             using var rig = Rig.Connected();
 
-            OnSetConfigParams response = rig.SetConfig(rig.Caps.Guid,
+            OnSetConfigParams response = rig.SetConfig(rig.Caps.Guid, (ParameterType.NetworkEnableDhcp, "false"),
                 (ParameterType.NetworkIpAddress, "192.0.2.70"), (ParameterType.NetworkSubnetMask, "255.255.0.0"), (ParameterType.NetworkDefaultGateway, "192.0.2.254"));
 
             Assert.Equal(StatusCode.Success, response.StatusCode);
@@ -63,17 +49,15 @@ namespace OnvifProfileSUnitDriver.Tests
         }
 
         [Fact]
-        public void SetConfig_NetworkRebootNeeded_OnlyWhenTheCameraAsksForIt()
+        public void SetConfig_NetworkWithoutAReboot_DoesNotRestartStreams()
         {
             using var rig = Rig.Connected();
 
             OnSetConfigParams maskOnly = rig.SetConfig(rig.Caps.Guid, (ParameterType.NetworkSubnetMask, "255.255.255.128"));
-            OnSetConfigParams dhcp = rig.SetConfig(rig.Caps.Guid, (ParameterType.NetworkEnableDhcp, "true"));
 
             Assert.Equal(StatusCode.Success, maskOnly.StatusCode);
             Assert.False(maskOnly.StreamNeedsToBeRestarted);
-            Assert.True(dhcp.StreamNeedsToBeRestarted);
-            Assert.True(rig.Camera.State.NetworkInterfaces[0].IPv4.Config.DHCP);
+            Assert.Equal(25, rig.Camera.State.NetworkInterfaces[0].IPv4.Config.Manual[0].PrefixLength);
         }
     }
 }

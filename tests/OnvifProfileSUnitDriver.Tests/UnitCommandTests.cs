@@ -5,11 +5,6 @@ using Genetec.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
 
 namespace OnvifProfileSUnitDriver.Tests
 {
-    [CollectionDefinition("Console", DisableParallelization = true)]
-    public class ConsoleCollection
-    {
-    }
-
     public class UnitCommandTests
     {
         private static OnCommand StreamUri(Rig rig, string streamType)
@@ -26,6 +21,8 @@ namespace OnvifProfileSUnitDriver.Tests
 
             Assert.Equal(StatusCode.Success, response.StatusCode);
             Assert.Equal("rtsp://127.0.0.1:554/H264_Main/rtsp", response.Params[ParameterType.DltInputURI].Value);
+            Assert.Equal("rtsp://127.0.0.1:554/H264_Main/http", StreamUri(rig, "rtsp_http").Params[ParameterType.DltInputURI].Value);
+            Assert.Equal("rtsp://127.0.0.1:554/H264_Main/udp", StreamUri(rig, "unicast_udp").Params[ParameterType.DltInputURI].Value);
         }
 
         [Fact]
@@ -72,7 +69,7 @@ namespace OnvifProfileSUnitDriver.Tests
         }
     }
 
-    [Collection("Console")]
+    [Collection("Process-wide")]
     public class DisconnectTests
     {
         [Fact]
@@ -91,7 +88,10 @@ namespace OnvifProfileSUnitDriver.Tests
                 Console.SetError(standardError);
             }
 
-            Assert.Contains($"OnvifProfileSUnit {rig.UnitGuid}: Dispose: disposing True.", trace.ToString());
+            // The unit's device, media and PTZ clients are disposed.
+            Assert.Contains($"DeviceClientCcr {Guid.Empty}: Dispose: http://127.0.0.1:{rig.Port}/onvif/device_service.", trace.ToString());
+            Assert.Contains($"MediaClientCcr {Guid.Empty}: Dispose: http://127.0.0.1:{rig.Port}/onvif/media_service.", trace.ToString());
+            Assert.Contains($"PTZClientCcr {Guid.Empty}: Dispose: http://127.0.0.1:{rig.Port}/onvif/ptz_service.", trace.ToString());
             Assert.Equal(StatusCode.Fail, rig.Command(CommandType.RebootUnit, rig.Caps.Guid).StatusCode);
         }
     }

@@ -91,14 +91,17 @@ namespace Genetec.UnitDrivers.Base.AbstractUnitDrivers
             // The unit edits the configuration as a working copy. Its request runs inline, so an
             // exception reaches the adapter and fails the response.
             unit.CapsBuilder.Configuration = new EntityCapsConfiguration(m_unitsConfiguration);
-            IEnumerator<ITask> request = DriverCreatesCaps ? Nothing() : unit.GetCapabilities(responseMsg);
-            while (request.MoveNext())
-            {
-                yield return request.Current;
-            }
             if (DriverCreatesCaps)
             {
                 unit.Caps = unit.CapsBuilder.BuildEntityCaps(unit.UnitGuid, EntityCapsBuilder.GuidScheme.Python20GUID, unit.ConnectParams);
+            }
+            else
+            {
+                IEnumerator<ITask> request = unit.GetCapabilities(responseMsg);
+                while (request.MoveNext())
+                {
+                    yield return request.Current;
+                }
             }
             ((OnGetCapabilities)responseMsg.ResponseParams).Caps = unit.Caps;
         }
@@ -211,7 +214,7 @@ namespace Genetec.UnitDrivers.Base.ComAdapters
             var responseMsg = new ResponseMsg(guid, responseParams);
             try
             {
-                m_dispatcherQueue.Run(request(responseMsg));
+                m_dispatcherQueue.Run(() => request(responseMsg));
             }
             catch (Exception exception)
             {

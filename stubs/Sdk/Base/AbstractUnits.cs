@@ -79,7 +79,6 @@ namespace Genetec.UnitDrivers.Base.AbstractUnits
 
         protected virtual void Dispose(bool disposing)
         {
-            DebugTrace.Info(GetType().Name, UnitGuid, "Dispose: disposing ", disposing.ToString(), ".");
         }
 
         public abstract IEnumerator<ITask> GetCapabilities(ResponseMsg responseMsg);

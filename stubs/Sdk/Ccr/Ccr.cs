@@ -98,14 +98,14 @@ namespace Microsoft.Ccr.Core
         private readonly object m_lock = new object();
 
         /// <summary>
-        /// Runs the iterator and every task it yields, in order. An exception ends the run and
-        /// reaches the caller.
+        /// Starts the request and runs every task it yields, in order, while no other request runs.
+        /// An exception ends the run and reaches the caller.
         /// </summary>
-        public void Run(IEnumerator<ITask> iterator)
+        public void Run(Func<IEnumerator<ITask>> request)
         {
             lock (m_lock)
             {
-                RunToEnd(iterator);
+                RunToEnd(request());
             }
         }
 

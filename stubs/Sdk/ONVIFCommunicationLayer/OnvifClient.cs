@@ -13,6 +13,7 @@ using System.Xml.Linq;
 using System.Xml.Serialization;
 using Genetec.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
 using Microsoft.Ccr.Core;
+using UnitDriverBase;
 
 namespace ONVIFCommunicationLayer
 {
@@ -102,6 +103,7 @@ namespace ONVIFCommunicationLayer
 
         public void Dispose()
         {
+            DebugTrace.Info(GetType().Name, Guid.Empty, "Dispose: ", m_address, ".");
             m_httpClient.Dispose();
         }
 

@@ -41,16 +41,15 @@ namespace ONVIFCommunicationLayer
                             connectParams.TimeDiff = cameraUtc.HasValue ? cameraUtc.Value - DateTime.UtcNow : TimeSpan.Zero;
                         },
                         exception => SoapFaultHelper.HandleServiceException(responseMsg, exception));
-                    if (!responseMsg.IsOk())
-                    {
-                        yield break;
-                    }
                 }
 
                 NetworkInterface[] networkInterfaces = null;
-                yield return deviceService.GetNetworkInterfacesCcr(new GetNetworkInterfaces()).Choice(
-                    result => networkInterfaces = result,
-                    exception => SoapFaultHelper.HandleServiceException(responseMsg, exception));
+                if (responseMsg.IsOk())
+                {
+                    yield return deviceService.GetNetworkInterfacesCcr(new GetNetworkInterfaces()).Choice(
+                        result => networkInterfaces = result,
+                        exception => SoapFaultHelper.HandleServiceException(responseMsg, exception));
+                }
                 if (responseMsg.IsOk())
                 {
                     handler(networkInterfaces);

@@ -111,7 +111,6 @@ namespace OnvifServicesLatest.Media
 
     public class GetGuaranteedNumberOfVideoEncoderInstancesResponse
     {
-        public int TotalNumber { get; set; }
     }
 
     public class GetVideoEncoderConfigurationOptions

@@ -12,7 +12,7 @@ namespace OnvifServicesLatest
         public const string PTZ = "http://www.onvif.org/ver20/ptz/wsdl";
     }
 
-    public enum CapabilityCategory { All, Analytics, Device, Events, Imaging, Media, PTZ }
+    public enum CapabilityCategory { All }
 
     [XmlType(Namespace = OnvifNamespaces.Schema)]
     public class Capabilities
@@ -77,8 +77,6 @@ namespace OnvifServicesLatest
     [XmlType(Namespace = OnvifNamespaces.Schema)]
     public class IPv4NetworkInterface
     {
-        public bool Enabled { get; set; }
-
         public IPv4Configuration Config { get; set; }
     }
 
@@ -164,7 +162,7 @@ namespace OnvifServicesLatest
 
     public enum VideoEncoding { JPEG, MPEG4, H264 }
 
-    public enum AudioEncoding { G711, G726, AAC }
+    public enum AudioEncoding { G711, AAC }
 
     [XmlType(Namespace = OnvifNamespaces.Schema)]
     public class VideoEncoderConfiguration
@@ -295,7 +293,7 @@ namespace OnvifServicesLatest
         RTPMulticast,
     }
 
-    public enum TransportProtocol { UDP, TCP, RTSP, HTTP }
+    public enum TransportProtocol { UDP, RTSP, HTTP }
 
     [XmlType(Namespace = OnvifNamespaces.Schema)]
     public class StreamSetup

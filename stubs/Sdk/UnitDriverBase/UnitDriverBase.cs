@@ -101,27 +101,45 @@ namespace UnitDriverBase
 
         public TValue this[TKey key]
         {
-            get { lock (m_dictionary) { return m_dictionary[key]; } }
+            get
+            {
+                lock (m_dictionary)
+                {
+                    return m_dictionary[key];
+                }
+            }
         }
 
         public void Add(TKey key, TValue value)
         {
-            lock (m_dictionary) { m_dictionary.Add(key, value); }
+            lock (m_dictionary)
+            {
+                m_dictionary.Add(key, value);
+            }
         }
 
         public bool ContainsKey(TKey key)
         {
-            lock (m_dictionary) { return m_dictionary.ContainsKey(key); }
+            lock (m_dictionary)
+            {
+                return m_dictionary.ContainsKey(key);
+            }
         }
 
         public void Clear()
         {
-            lock (m_dictionary) { m_dictionary.Clear(); }
+            lock (m_dictionary)
+            {
+                m_dictionary.Clear();
+            }
         }
 
         public bool RemoveSafe(TKey key)
         {
-            lock (m_dictionary) { return m_dictionary.Remove(key); }
+            lock (m_dictionary)
+            {
+                return m_dictionary.Remove(key);
+            }
         }
     }
 
