@@ -202,10 +202,12 @@ namespace OnvifProfileSUnitDriver
                 {
                     foreach (OnvifServicesLatest.PTZPreset preset in presets)
                     {
-                        // The prefix check ignores case, so "omni3" also counts as preset 3.
-                        if (!string.IsNullOrEmpty(preset.Name) && preset.Name.StartsWith("Omni", true, CultureInfo.InvariantCulture))
+                        // The prefix check ignores case, so "omni3" also counts as preset 3. A name
+                        // such as "OmniBus", with no number after the prefix, is not one of ours.
+                        int n;
+                        if (!string.IsNullOrEmpty(preset.Name) && preset.Name.StartsWith("Omni", true, CultureInfo.InvariantCulture)
+                            && int.TryParse(preset.Name.Substring("Omni".Length), out n))
                         {
-                            var n = int.Parse(preset.Name.Substring("Omni".Length));
                             // For duplicate numbers the first token wins. Later duplicates go into
                             // neither list, so they are never freed.
                             if (!m_genetecPresets.ContainsKey(n))

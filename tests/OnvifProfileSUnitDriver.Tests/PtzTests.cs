@@ -78,6 +78,19 @@ namespace OnvifProfileSUnitDriver.Tests
         }
 
         [Fact]
+        public void GoToPreset_AfterAPresetNamedOmniWithoutANumber_StillFindsTheNumberedOnes()
+        {
+            using var rig = Rig.Connected(camera => camera.Presets.AddRange(new[]
+            {
+                new OnvifServicesLatest.PTZPreset() { token = "3", Name = "OmniBus" },
+                new OnvifServicesLatest.PTZPreset() { token = "4", Name = "Omni2" },
+            }));
+
+            Assert.Equal(StatusCode.Success, Preset(rig, CommandType.ExecutePreset, 2).StatusCode);
+            Assert.Contains("GotoPreset: moving to preset 4 (Omni2)", rig.CameraOutput.ToString());
+        }
+
+        [Fact]
         public void StorePreset_OnAFullCamera_FreesOneForeignPresetOnce()
         {
             using var roomAfterOne = Rig.Connected(camera => camera.PTZNode.MaximumNumberOfPresets = 2);
