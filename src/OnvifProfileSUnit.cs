@@ -183,7 +183,8 @@ namespace OnvifProfileSUnitDriver
             {
                 // The media service address comes from the device's capabilities and is not
                 // derived from the connect parameters. If capabilities are fetched again, the
-                // client is replaced without disposing the earlier one.
+                // earlier client is disposed before it is replaced.
+                m_mediaService?.Dispose();
                 m_mediaService = new MediaClientCcr(m_dispatcherQueue, ConnectParams as OnvifConnectParams, capabilities.Media.XAddr);
             }
 
@@ -215,7 +216,8 @@ namespace OnvifProfileSUnitDriver
 
                 // Profiles are chosen before caps are built. The chosen tokens are recorded in
                 // m_usedProfileTokesForVideo afterwards, so the audio selection can prefer
-                // profiles not already used for video.
+                // profiles not already used for video. Tokens from an earlier read are cleared.
+                m_usedProfileTokesForVideo.Clear();
                 yield return new SafeIterativeTask(() => MapProfilesToVideoStreams((profileList) =>
                 {
                     if (profileList != null)
@@ -464,13 +466,13 @@ namespace OnvifProfileSUnitDriver
                     EntityCapsConfiguration videoStreamCaps = OnvifMediaHelpers.BuildVideoStreamCaps(profile, veco,
                         GetVideoStreamConfigByEncoding(profile.VideoEncoderConfiguration.Encoding), streamId, m_streamingCapabilities);
 
-                    GetVideoStreamCurrentConfiguration(profile, ref videoStreamCaps);
-
                     // BuildVideoStreamCaps may return null, for example when no stream template
-                    // exists for the encoding. GetVideoStreamCurrentConfiguration is called before
-                    // this null check and reads streamCaps.Capabilities.
+                    // exists for the encoding. Such a stream is skipped.
                     if (videoStreamCaps != null)
+                    {
+                        GetVideoStreamCurrentConfiguration(profile, ref videoStreamCaps);
                         streamCapsList.Add(videoStreamCaps);
+                    }
                 }
 
                 if (streamCapsList.Count > 0)
@@ -529,14 +531,14 @@ namespace OnvifProfileSUnitDriver
             capsPair.UpdateOrAdd(ParameterType.StreamResolution, $"{profile.VideoEncoderConfiguration.Resolution.Width}x{profile.VideoEncoderConfiguration.Resolution.Height}");
             capsPair.UpdateOrAdd(ParameterType.StreamKeyframeRate, false);
 
-            // Both the H264 and MPEG4 branches run. An H264 stream still gets quality control set
-            // to false by the MPEG4 else branch, and the reverse is also true. A non-null MPEG4
-            // block overwrites the GOV length set from H264.
+            // Both the H264 and MPEG4 branches run. Quality control is set to false only when
+            // the profile has neither an H264 nor an MPEG4 block. A non-null MPEG4 block
+            // overwrites the GOV length set from H264.
             if (profile.VideoEncoderConfiguration.H264 != null)
             {
                 capsPair.UpdateOrAdd(ParameterType.VtiStreamKeyFrameInterval, profile.VideoEncoderConfiguration.H264.GovLength);
             }
-            else
+            else if (profile.VideoEncoderConfiguration.MPEG4 == null)
             {
                 capsPair.UpdateOrAdd(ParameterType.StreamSupportsQualityControl, false);
             }
@@ -546,7 +548,7 @@ namespace OnvifProfileSUnitDriver
             {
                 capsPair.UpdateOrAdd(ParameterType.VtiStreamKeyFrameInterval, profile.VideoEncoderConfiguration.MPEG4.GovLength);
             }
-            else
+            else if (profile.VideoEncoderConfiguration.H264 == null)
             {
                 capsPair.UpdateOrAdd(ParameterType.StreamSupportsQualityControl, false);
             }
@@ -887,6 +889,8 @@ namespace OnvifProfileSUnitDriver
 
             PTZClientCcr ptzClient = new PTZClientCcr(m_dispatcherQueue, ConnectParams as OnvifConnectParams, m_capabilities.PTZ.XAddr);
             // m_ptz is assigned before initialization, so it stays set even if Initialize fails.
+            // A wrapper from an earlier capabilities read is disposed first.
+            m_ptz?.Dispose();
             m_ptz = new OnvifProfileSPtz(ptzClient, ptzProfileToGetCaps);
 
             yield return new SafeIterativeTask(() => m_ptz.Initialize(responseMsg));

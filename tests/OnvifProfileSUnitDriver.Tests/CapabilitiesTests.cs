@@ -43,6 +43,9 @@ namespace OnvifProfileSUnitDriver.Tests
             Assert.Equal("50", Value(h264, ParameterType.VtiStreamKeyFrameInterval));
             Assert.Equal("MPEG4_2", mpeg4.InternalParams[ParameterType.InternalProfileSToken].Value);
             Assert.Equal("mpeg4", Value(mpeg4, ParameterType.StreamEncoding));
+            // An H264 or MPEG4 block keeps quality control; only a stream with neither loses it.
+            Assert.Null(Value(h264, ParameterType.StreamSupportsQualityControl));
+            Assert.Null(Value(mpeg4, ParameterType.StreamSupportsQualityControl));
 
             EntityCaps audio = Assert.Single(unit.SubEntitiesCaps, e => e.Type == EntityType.AudioEncoder);
             Assert.Equal("aac", Value(audio, ParameterType.DltInputEncodingType));
