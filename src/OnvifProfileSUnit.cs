@@ -757,27 +757,28 @@ namespace OnvifProfileSUnitDriver
             if (enabledNetworkInterface != null && responseMsg.IsOk())
             {
                 m_networkInterface = enabledNetworkInterface;
-                bool dChP = enabledNetworkInterface.IPv4.Config.DHCP;
-                CapsBuilder.Configuration.Capabilities.UpdateOrAdd(ParameterType.NetworkEnableDhcp, dChP);
+                bool dhcpEnabled = enabledNetworkInterface.IPv4.Config.DHCP;
+                CapsBuilder.Configuration.Capabilities.UpdateOrAdd(ParameterType.NetworkEnableDhcp, dhcpEnabled);
 
                 // With DHCP on, the address reported as coming from DHCP is shown. With DHCP off,
                 // the first manual address that parses is shown. The prefix length is turned into
                 // mask form, for example 24 gives 255.255.255.0.
-                if (dChP && enabledNetworkInterface.IPv4.Config.FromDHCP != null && !String.IsNullOrEmpty(enabledNetworkInterface.IPv4.Config.FromDHCP.Address)
+                if (dhcpEnabled && enabledNetworkInterface.IPv4.Config.FromDHCP != null && !String.IsNullOrEmpty(enabledNetworkInterface.IPv4.Config.FromDHCP.Address)
                     && IPAddress.TryParse(enabledNetworkInterface.IPv4.Config.FromDHCP.Address, out tmpIp) && tmpIp != null)
                 {
                     CapsBuilder.Configuration.Capabilities.UpdateOrAdd(ParameterType.NetworkIpAddress, enabledNetworkInterface.IPv4.Config.FromDHCP.Address);
-                    var test2 = MsgHelpers.ConvertFromPrefixLenghtToSubnetMaskNotation(enabledNetworkInterface.IPv4.Config.FromDHCP.PrefixLength);
-                    CapsBuilder.Configuration.Capabilities.UpdateOrAdd(ParameterType.NetworkSubnetMask, test2.ToString());                }
-                else if (!dChP && enabledNetworkInterface.IPv4.Config.Manual != null)
+                    var subnetMask = MsgHelpers.ConvertFromPrefixLenghtToSubnetMaskNotation(enabledNetworkInterface.IPv4.Config.FromDHCP.PrefixLength);
+                    CapsBuilder.Configuration.Capabilities.UpdateOrAdd(ParameterType.NetworkSubnetMask, subnetMask.ToString());
+                }
+                else if (!dhcpEnabled && enabledNetworkInterface.IPv4.Config.Manual != null)
                 {
                     PrefixedIPv4Address manualAddress = enabledNetworkInterface.IPv4.Config.Manual
                         .FirstOrDefault(item => !String.IsNullOrEmpty(item.Address) && IPAddress.TryParse(item.Address, out tmpIp) && tmpIp != null);
                     if (manualAddress != null)
                     {
                         CapsBuilder.Configuration.Capabilities.UpdateOrAdd(ParameterType.NetworkIpAddress, manualAddress.Address);
-                        var tmpTempIp = MsgHelpers.ConvertFromPrefixLenghtToSubnetMaskNotation(manualAddress.PrefixLength);
-                        CapsBuilder.Configuration.Capabilities.UpdateOrAdd(ParameterType.NetworkSubnetMask, tmpTempIp.ToString());
+                        var subnetMask = MsgHelpers.ConvertFromPrefixLenghtToSubnetMaskNotation(manualAddress.PrefixLength);
+                        CapsBuilder.Configuration.Capabilities.UpdateOrAdd(ParameterType.NetworkSubnetMask, subnetMask.ToString());
                     }
                     else
                     {
