@@ -477,14 +477,14 @@ namespace OnvifProfileSUnitDriver
 
                 if (streamCapsList.Count > 0)
                 {
-                    VideoSourceConfiguration vecToCopyToCapabilities =
+                    VideoSourceConfiguration sourceToCopyToCapabilities =
                         group.First().VideoSourceConfiguration;
 
                     videoEncoder.SubEntitiesCapsConfiguration = streamCapsList;
                     // The source token is stored on the encoder so that later calls can find the
                     // camera source this encoder belongs to.
                     videoEncoder.InternalCapabilities.UpdateOrAdd(ParameterType.InternalSourceToken,
-                        vecToCopyToCapabilities.SourceToken);
+                        sourceToCopyToCapabilities.SourceToken);
 
                     encoderCapsList.Add(videoEncoder);
                 }
