@@ -31,7 +31,7 @@ namespace OnvifProfileSUnitDriver
         protected OnvifProfileSPtz m_ptz = null;
         protected NetworkInterface m_networkInterface = null;
         protected Dictionary<string, Profile> m_profilesDict = new Dictionary<string, Profile>();
-        protected List<string> m_usedProfileTokesForVideo = new List<string>();
+        protected List<string> m_usedProfileTokensForVideo = new List<string>();
 
         protected EntityCapsConfiguration m_defaultVideoEncoderConfig = null;
 
@@ -215,9 +215,9 @@ namespace OnvifProfileSUnitDriver
                 List<Profile> existingProfiles = new List<Profile>();
 
                 // Profiles are chosen before caps are built. The chosen tokens are recorded in
-                // m_usedProfileTokesForVideo afterwards, so the audio selection can prefer
+                // m_usedProfileTokensForVideo afterwards, so the audio selection can prefer
                 // profiles not already used for video. Tokens from an earlier read are cleared.
-                m_usedProfileTokesForVideo.Clear();
+                m_usedProfileTokensForVideo.Clear();
                 yield return new SafeIterativeTask(() => MapProfilesToVideoStreams((profileList) =>
                 {
                     if (profileList != null)
@@ -231,7 +231,7 @@ namespace OnvifProfileSUnitDriver
                         encodersCaps = caps;
                 }));
 
-                m_usedProfileTokesForVideo.AddRange(existingProfiles.Select(p => p.token));
+                m_usedProfileTokensForVideo.AddRange(existingProfiles.Select(p => p.token));
                 // The template video encoder is always removed, even when no encoder caps were
                 // built. In that case the unit ends up with no video encoder entities at all.
                 CapsBuilder.Configuration.SubEntitiesCapsConfiguration.RemoveAll(item => item.Type == EntityType.VideoEncoder);
@@ -331,7 +331,7 @@ namespace OnvifProfileSUnitDriver
                     // control or a bitrate that is not a number.
                     h264ProfilesUsedForLiveStreaming.Add(h264ProfilesList.OrderByDescending(p => Int64.Parse(p.VideoEncoderConfiguration.RateControl.BitrateLimit))
                         .ThenByDescending(p => p.VideoEncoderConfiguration.Resolution.Width + p.VideoEncoderConfiguration.Resolution.Height)
-                        .FirstOrDefault(p => !m_usedProfileTokesForVideo.Contains(p.token)) // We create a candidate that will be used for live streaming
+                        .FirstOrDefault(p => !m_usedProfileTokensForVideo.Contains(p.token)) // We create a candidate that will be used for live streaming
                         ?? h264ProfilesList.FirstOrDefault()); // If we can't find a non-used profile, we'll reuse profile already used. 
                 }
                 else if (mpeg4ProfilesList.Any())
@@ -351,7 +351,7 @@ namespace OnvifProfileSUnitDriver
 
                     mpeg4ProfilesUsedForLiveStreaming.Add(mpeg4ProfilesList.OrderByDescending(p => Int64.Parse(p.VideoEncoderConfiguration.RateControl.BitrateLimit))
                         .ThenByDescending(p => p.VideoEncoderConfiguration.Resolution.Width + p.VideoEncoderConfiguration.Resolution.Height)
-                        .FirstOrDefault(p => !m_usedProfileTokesForVideo.Contains(p.token)) // We create a candidate that will be used for live streaming
+                        .FirstOrDefault(p => !m_usedProfileTokensForVideo.Contains(p.token)) // We create a candidate that will be used for live streaming
                         ?? mpeg4ProfilesList.FirstOrDefault()); // If we can't find a non-used profile, we'll reuse profile already used. 
                 }
                 else if (mjpegProfilesList.Any())
@@ -371,7 +371,7 @@ namespace OnvifProfileSUnitDriver
 
                     mjpegProfilesUsedForLiveStreaming.Add(mjpegProfilesList.OrderByDescending(p => Int64.Parse(p.VideoEncoderConfiguration.RateControl.BitrateLimit))
                         .ThenByDescending(p => p.VideoEncoderConfiguration.Resolution.Width + p.VideoEncoderConfiguration.Resolution.Height)
-                        .FirstOrDefault(p => !m_usedProfileTokesForVideo.Contains(p.token)) // We create a candidate that will be used for live streaming
+                        .FirstOrDefault(p => !m_usedProfileTokensForVideo.Contains(p.token)) // We create a candidate that will be used for live streaming
                         ?? mjpegProfilesList.FirstOrDefault()); // If we can't find a non-used profile, we'll reuse profile already used. 
                 }
             }
@@ -644,12 +644,12 @@ namespace OnvifProfileSUnitDriver
 
                 if (AACProfiles.Any())
                 {
-                    var tmpAACProfile = AACProfiles.FirstOrDefault(p => !m_usedProfileTokesForVideo.Contains(p.token));
+                    var tmpAACProfile = AACProfiles.FirstOrDefault(p => !m_usedProfileTokensForVideo.Contains(p.token));
                     mediaProfiles.Add(tmpAACProfile ?? AACProfiles.FirstOrDefault()); // If we can't find a non-used profile, we'll reuse profile already used.
                 }
                 else if (G711Profiles.Any())
                 {
-                    var tmpG711Profile = G711Profiles.FirstOrDefault(p => !m_usedProfileTokesForVideo.Contains(p.token));
+                    var tmpG711Profile = G711Profiles.FirstOrDefault(p => !m_usedProfileTokensForVideo.Contains(p.token));
                     mediaProfiles.Add(tmpG711Profile ?? G711Profiles.FirstOrDefault()); // If we can't find a non-used profile, we'll reuse profile already used.
                 }
             }
