@@ -234,7 +234,7 @@ namespace OnvifProfileSUnitDriver
         /// </summary>
         public IEnumerator<ITask> ExecutePtzCommand(ResponseMsg responseMsg, Command sendCommandParams)
         {
-            OnvifServicesLatest.PTZSpeed p;
+            OnvifServicesLatest.PTZSpeed ptzSpeed;
             if (m_ptzInitialized)
             {
                 switch (sendCommandParams.CommandType)
@@ -247,13 +247,13 @@ namespace OnvifProfileSUnitDriver
                             {
                                 // The stored zoom speed is sent along, so an ongoing zoom keeps
                                 // running.
-                                SetContinuousPtzSpeed(this.m_nCurrentPanSpeed, this.m_nCurrentTiltSpeed, this.m_nCurrentZoomSpeed, out p);
-                                if (p != null)
+                                SetContinuousPtzSpeed(this.m_nCurrentPanSpeed, this.m_nCurrentTiltSpeed, this.m_nCurrentZoomSpeed, out ptzSpeed);
+                                if (ptzSpeed != null)
                                 {
                                     yield return this.m_ptzClientCcr.ContinuousMoveCcr(new OnvifServicesLatest.PTZ.ContinuousMove()
                                     {
                                         ProfileToken = m_profile.token,
-                                        Velocity = p
+                                        Velocity = ptzSpeed
                                     }).Choice(CcrServiceBase.EmptyHandler, exception => { SoapFaultHelper.HandleServiceException(responseMsg, exception); });
                                 }
                                 else
@@ -283,13 +283,13 @@ namespace OnvifProfileSUnitDriver
                                 {
                                     this.m_nCurrentZoomSpeed = -this.m_nCurrentZoomSpeed;
                                 }
-                                SetContinuousPtzSpeed(this.m_nCurrentPanSpeed, this.m_nCurrentTiltSpeed, this.m_nCurrentZoomSpeed, out p);
-                                if (p != null)
+                                SetContinuousPtzSpeed(this.m_nCurrentPanSpeed, this.m_nCurrentTiltSpeed, this.m_nCurrentZoomSpeed, out ptzSpeed);
+                                if (ptzSpeed != null)
                                 {
                                     yield return this.m_ptzClientCcr.ContinuousMoveCcr(new OnvifServicesLatest.PTZ.ContinuousMove()
                                     {
                                         ProfileToken = m_profile.token,
-                                        Velocity = p
+                                        Velocity = ptzSpeed
                                     }).Choice(CcrServiceBase.EmptyHandler, exception => { SoapFaultHelper.HandleServiceException(responseMsg, exception); });
                                 }
                                 else
