@@ -308,15 +308,13 @@ namespace OnvifProfileSUnitDriver
 
                 if (h264ProfilesList.Any())
                 {
-                    GetGuaranteedNumberOfVideoEncoderInstancesResponse numberOfVEInstances = null;
-                    // The guaranteed instance count is requested, but the shown code never reads
-                    // numberOfVEInstances. A fault is only logged, and it is not written to any
-                    // response message.
+                    // The guaranteed instance count is requested, but its answer is not used. A
+                    // fault is only logged, and it is not written to any response message.
                     yield return m_mediaService.GetGuaranteedNumberOfVideoEncoderInstancesCcr(new GetGuaranteedNumberOfVideoEncoderInstances()
                     {
                         ConfigurationToken = currentSourceToken
                     }).Choice(
-                        result => numberOfVEInstances = result,
+                        EmptyHandler,
                         exception =>
                         {
                             // If not supported by the unit, we'll just try to find an available candidate based on our rule. 
@@ -336,12 +334,11 @@ namespace OnvifProfileSUnitDriver
                 }
                 else if (mpeg4ProfilesList.Any())
                 {
-                    GetGuaranteedNumberOfVideoEncoderInstancesResponse numberOfVEInstances = null;
                     yield return m_mediaService.GetGuaranteedNumberOfVideoEncoderInstancesCcr(new GetGuaranteedNumberOfVideoEncoderInstances()
                     {
                         ConfigurationToken = currentSourceToken
                     }).Choice(
-                        result => numberOfVEInstances = result,
+                        EmptyHandler,
                         exception =>
                         {
                             // If not supported by the unit, we'll just try to find an available candidate based on our rule. 
@@ -356,12 +353,11 @@ namespace OnvifProfileSUnitDriver
                 }
                 else if (mjpegProfilesList.Any())
                 {
-                    GetGuaranteedNumberOfVideoEncoderInstancesResponse numberOfVEInstances = null;
                     yield return m_mediaService.GetGuaranteedNumberOfVideoEncoderInstancesCcr(new GetGuaranteedNumberOfVideoEncoderInstances()
                     {
                         ConfigurationToken = currentSourceToken
                     }).Choice(
-                        result => numberOfVEInstances = result,
+                        EmptyHandler,
                         exception =>
                         {
                             // If not supported by the unit, we'll just try to find an available candidate based on our rule. 
