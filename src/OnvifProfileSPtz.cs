@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Text;
 
 using Microsoft.Ccr.Core;
 
@@ -404,21 +403,17 @@ namespace OnvifProfileSUnitDriver
                 // set directly above are left as they are.
                 if (!responseMsg.IsOk() && responseMsg.Exception != null)
                 {
-                    StringBuilder sb = new StringBuilder();
                     if (SoapFaultHelper.IsSoapFaultOfExpectedType(responseMsg.Exception, new[] { "NoToken" }))
                     {
-                        sb.Append("No token found for the requested preset.\r\n");
-                        responseMsg.SetErrorInfo(StatusCode.Fail, sb.ToString());
+                        responseMsg.SetErrorInfo(StatusCode.Fail, "No token found for the requested preset.\r\n");
                     }
                     else if (SoapFaultHelper.IsSoapFaultOfExpectedType(responseMsg.Exception, new[] { "MovingPTZ" }))
                     {
-                        sb.Append("Cannot execute command while PTZ unit is moving.\r\n");
-                        responseMsg.SetErrorInfo(StatusCode.Fail, sb.ToString());
+                        responseMsg.SetErrorInfo(StatusCode.Fail, "Cannot execute command while PTZ unit is moving.\r\n");
                     }
                     else if (SoapFaultHelper.IsSoapFaultOfExpectedType(responseMsg.Exception, new[] { "NoHomePosition" }))
                     {
-                        sb.Append("No Home Position set.\r\n");
-                        responseMsg.SetErrorInfo(StatusCode.Fail, sb.ToString());
+                        responseMsg.SetErrorInfo(StatusCode.Fail, "No Home Position set.\r\n");
                     }
                     else if (SoapFaultHelper.IsSoapFaultOfExpectedType(responseMsg.Exception, new[] { "TooManyPresets" }))
                     {
